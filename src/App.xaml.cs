@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MsCssPro.Replace
+{
+    public partial class App : Application
+    {
+    }
+}
