@@ -142,7 +142,7 @@ namespace MsCssPro.Replace
         {
             UpdateInfo = LanguageHelper.GetContent("uninstall");
             Thread.Sleep(1000);
-            string currentDir = new DirectoryInfo(AppDomain.CurrentDomain.SetupInformation.ApplicationBase).Parent.FullName;
+            string mainExeDir = new DirectoryInfo(AppDomain.CurrentDomain.SetupInformation.ApplicationBase).Parent.FullName;
             if (File.Exists(delete_path))
             {
                 using (StreamReader sr = new StreamReader(delete_path))
@@ -154,8 +154,8 @@ namespace MsCssPro.Replace
                         {
                             // GetFullPath resolves ".." segments, so a line like "..\x" becomes a
                             // path outside the root and is skipped by the check below.
-                            string full_path = Path.GetFullPath(Path.Combine(currentDir, line_content));
-                            if (!IsInsideDirectory(currentDir, full_path))
+                            string full_path = Path.GetFullPath(Path.Combine(mainExeDir, line_content));
+                            if (!IsInsideDirectory(mainExeDir, full_path))
                             {
                                 continue;
                             }
@@ -176,22 +176,22 @@ namespace MsCssPro.Replace
             }
             else
             {
-                List<string> entries = Directory.GetFileSystemEntries(currentDir).ToList();
-                List<string> persistentEntries = JsonToList(Path.Combine(currentDir, "local-persistent-files.json"));
-                foreach (var filename in entries)
+                List<string> entries = Directory.GetFileSystemEntries(mainExeDir).ToList();
+                List<string> persistentEntries = JsonToList(Path.Combine(mainExeDir, "local-persistent-files.json"));
+                foreach (var entry in entries)
                 {
-                    var name = Path.GetFileName(filename);
+                    var name = Path.GetFileName(entry);
                     // The comparison uses bare names, so the JSON list can only protect top-level
                     // entries, and case must match exactly.
                     if (!persistentEntries.Contains(name))
                     {
-                        if (File.Exists(filename))
+                        if (File.Exists(entry))
                         {
-                            File.Delete(filename);
+                            File.Delete(entry);
                         }
-                        if (Directory.Exists(filename))
+                        if (Directory.Exists(entry))
                         {
-                            var directory = new DirectoryInfo(filename);
+                            var directory = new DirectoryInfo(entry);
                             directory.Delete(true);
                         }
                     }
@@ -225,16 +225,16 @@ namespace MsCssPro.Replace
             }
 
             DirectoryInfo[] destDirs = new DirectoryInfo(dirDest).GetDirectories();
-            foreach (DirectoryInfo direInfo in dirs)
+            foreach (DirectoryInfo subDir in dirs)
             {
-                string subDirDest = Path.Combine(dirDest, direInfo.Name);
+                string subDirDest = Path.Combine(dirDest, subDir.Name);
                 // Directory names are compared with case sensitivity here; CreateDirectory leaves
                 // an existing folder untouched anyway.
-                if (!destDirs.Any(x => x.Name == direInfo.Name))
+                if (!destDirs.Any(x => x.Name == subDir.Name))
                 {
                     Directory.CreateDirectory(subDirDest);
                 }
-                MoveDirectory(direInfo.FullName, subDirDest);
+                MoveDirectory(subDir.FullName, subDirDest);
             }
 
             // A plain Delete only succeeds on an empty folder, which holds because all files and
@@ -267,8 +267,8 @@ namespace MsCssPro.Replace
         private void SetLang(string mainExeDir)
         {
             var parser = new IniParser.FileIniDataParser();
-            var updateDirConfig = parser.ReadFile(Path.Combine(mainExeDir, "systemsetting.ini"));
-            string language = updateDirConfig["Translations"]["LANG"];
+            var systemSetting = parser.ReadFile(Path.Combine(mainExeDir, "systemsetting.ini"));
+            string language = systemSetting["Translations"]["LANG"];
             // Any value other than the two shipped dictionaries falls back to English so the
             // resource load cannot miss.
             if (language != "Chinese" && language != "English")
