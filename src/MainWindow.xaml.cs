@@ -87,7 +87,7 @@ namespace MsCssPro.Replace
                     string update_path = Path.Combine(mainExeDir, "update");
                     if (Directory.Exists(update_path))
                     {
-                        var parser = new IniParser.FileIniDataParser();
+                        var parser = new FileIniDataParser();
                         var updateDirConfig = parser.ReadFile(Path.Combine(mainExeDir, "update", "version.ini"));
                         string exe_name = updateDirConfig["Version"]["exe_name"];
                         RemoveFile(Path.Combine(mainExeDir, "update", "delete.txt"));
@@ -165,8 +165,7 @@ namespace MsCssPro.Replace
                             }
                             if (Directory.Exists(full_path))
                             {
-                                var directory = new DirectoryInfo(full_path);
-                                directory.Delete(true);
+                                new DirectoryInfo(full_path).Delete(true);
                             }
                         }
                     }
@@ -191,8 +190,7 @@ namespace MsCssPro.Replace
                         }
                         if (Directory.Exists(entry))
                         {
-                            var directory = new DirectoryInfo(entry);
-                            directory.Delete(true);
+                            new DirectoryInfo(entry).Delete(true);
                         }
                     }
                 }
@@ -215,13 +213,13 @@ namespace MsCssPro.Replace
 
             foreach (FileInfo info in files)
             {
-                string fileDest = System.IO.Path.Combine(dirDest, info.Name);
+                string fileDest = Path.Combine(dirDest, info.Name);
                 // Copy-then-delete with overwrite replaces existing targets, which File.Move would
                 // refuse.
                 info.CopyTo(fileDest, true);
                 info.Delete();
                 ProgressBarValue += 1;
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
             }
 
             DirectoryInfo[] destDirs = new DirectoryInfo(dirDest).GetDirectories();
@@ -266,7 +264,7 @@ namespace MsCssPro.Replace
 
         private void SetLang(string mainExeDir)
         {
-            var parser = new IniParser.FileIniDataParser();
+            var parser = new FileIniDataParser();
             var systemSetting = parser.ReadFile(Path.Combine(mainExeDir, "systemsetting.ini"));
             string language = systemSetting["Translations"]["LANG"];
             // Any value other than the two shipped dictionaries falls back to English so the
@@ -276,10 +274,9 @@ namespace MsCssPro.Replace
                 language = "English";
             }
 
-            ResourceDictionary langRd = null;
             // 根据语言选项确定资源文件名
-            langRd = Application.LoadComponent(new Uri(@"lang\" + language +
-                ".xaml", System.UriKind.Relative)) as ResourceDictionary;
+            ResourceDictionary langRd = Application.LoadComponent(new Uri(@"lang\" + language +
+                ".xaml", UriKind.Relative)) as ResourceDictionary;
 
             //Add the selected language to the App resource region
             if (langRd != null)
